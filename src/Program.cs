@@ -269,7 +269,7 @@ namespace _2dxAutoClip
                 // Audio and video take their timestamps separately, so the .wav and .mkv names may
                 // differ by a second.
                 var dateTimeString = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                _audioFilePath = $"{_ffmpegFolderPath}\\{songName}_{dateTimeString}.wav";
+                _audioFilePath = Path.Combine(_ffmpegFolderPath, $"{songName}_{dateTimeString}.wav");
                 Directory.CreateDirectory(Path.GetDirectoryName(_audioFilePath));
                 _waveSource = new WasapiLoopbackCapture();
                 _writer = new WaveFileWriter(_audioFilePath, _waveSource.WaveFormat);
@@ -296,7 +296,7 @@ namespace _2dxAutoClip
         private static void StartFfmpegRecording(string songName)
         {
             var dateTimeString = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-            _videoFilePath = $"{_ffmpegFolderPath}\\{songName}_{dateTimeString}.mkv";
+            _videoFilePath = Path.Combine(_ffmpegFolderPath, $"{songName}_{dateTimeString}.mkv");
             // ddagrab captures the desktop on the GPU; hwdownload and format=bgra bring frames to
             // system memory so libx264 can encode them.
             string ffmpegArgs = $"-framerate {_framerate} " +
@@ -355,7 +355,7 @@ namespace _2dxAutoClip
         private static void CombineAudioAndVideo(string videoFilePath, string audioFilePath, string songName)
         {
             // Define the output file path
-            var outputVideoPath = $"{_ffmpegFolderPath}\\{songName}_combined_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.mp4";
+            var outputVideoPath = Path.Combine(_ffmpegFolderPath, $"{songName}_combined_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.mp4");
 
             // FFmpeg command to combine audio and video without re-encoding the video
             string arguments = $"-y -i \"{videoFilePath}\" -i \"{audioFilePath}\" -c:v copy -c:a aac -strict experimental \"{outputVideoPath}\"";
