@@ -29,7 +29,7 @@ namespace NAudio.CoreAudioApi
         public void StopRecording()
         {
             _stop = true;
-            if (_thread != null && _thread != Thread.CurrentThread)
+            if (_thread != null)
             {
                 _thread.Join();
             }
