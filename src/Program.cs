@@ -390,15 +390,15 @@ namespace _2dxAutoClip
                 if (File.Exists(outputVideoPath))
                 {
                     Console.WriteLine("Audio and video have been successfully combined.");
+
+                    // Clean up individual files; after a failure both are kept
+                    File.Delete(videoFilePath);
+                    File.Delete(audioFilePath);
                 }
                 else
                 {
                     Console.WriteLine("Failed to combine audio and video. Check the logs for errors.");
                 }
-
-                // Clean up individual files
-                File.Delete(videoFilePath);
-                File.Delete(audioFilePath);
             }
         }
     }

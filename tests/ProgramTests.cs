@@ -118,6 +118,19 @@ namespace AutoClip.Tests
             }
         }
 
+        [Fact]
+        public void KeepsBothPartsWhenTheCombineFails()
+        {
+            // A song of two seconds leaves an .mkv that FFmpeg cannot read yet.
+            var clips = Directory.CreateDirectory(Path.Combine(_workFolder, "clips")).FullName;
+            StartGame(1000, "Short Song", "Short Song", "STAGE FAILED..", "MUSIC SELECT!!");
+            var program = StartProgram($"path: {clips}\n");
+
+            Assert.Equal(0, program.WaitForExit());
+            Assert.Contains("Failed to combine audio and video.", program.Output);
+            Assert.Equal(new[] { ".mkv", ".wav" }, Directory.GetFiles(clips).Select(Path.GetExtension).OrderBy(extension => extension));
+        }
+
         // Starts the program as a user would, in the work folder, with stubs/ first on PATH.
         private Running StartProgram(string propTxt)
         {
