@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net.WebSockets;
 using System.Text;
@@ -301,7 +302,7 @@ namespace _2dxAutoClip
             // system memory so libx264 can encode them.
             string ffmpegArgs = $"-framerate {_framerate} " +
                                 $"-filter_complex \"ddagrab=0,hwdownload,format=bgra\" " +
-                                $"-c:v libx264 -tune zerolatency -crf {_crf} -video_size {_resolution} -movflags +faststart -y \"{_videoFilePath}\"";
+                                $"-c:v libx264 -tune zerolatency -crf {_crf.ToString(CultureInfo.InvariantCulture)} -video_size {_resolution} -movflags +faststart -y \"{_videoFilePath}\"";
 
 
             _ffmpegProcess = new Process

@@ -102,7 +102,7 @@ namespace AutoClip.Tests
             ticker.AddRange(Enumerable.Repeat("Night/Day", 12));
             ticker.AddRange(new[] { "STAGE FAILED..", "MUSIC SELECT!!" });
             StartGame(1000, ticker.ToArray());
-            var program = StartProgram($"path: {clips}\n");
+            var program = StartProgram($"path: {clips}\ncrf: 23,5\n");
 
             Assert.Equal(0, program.WaitForExit(180));
             var files = Directory.GetFiles(clips).Select(Path.GetFileName).OrderBy(name => name).ToArray();
@@ -162,6 +162,8 @@ namespace AutoClip.Tests
             };
             var stubs = Path.GetFullPath(Path.Combine(Built, "../../../../stubs"));
             startInfo.Environment["PATH"] = stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            // A culture that writes decimals with a comma, as many users' systems do.
+            startInfo.Environment["LC_ALL"] = "de_DE.UTF-8";
             var running = new Running(startInfo);
             _started.Add(running);
             return running;
