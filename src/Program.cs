@@ -20,6 +20,7 @@ namespace _2dxAutoClip
         private static WaveFileWriter _writer = null;
         private static Process _ffmpegProcess;
         private static WasapiCapture _waveSource;
+        private static readonly ManualResetEventSlim _audioStopped = new ManualResetEventSlim(true);
         private static string _audioFilePath = null;
         private static string _videoFilePath = null;
 
@@ -279,18 +280,21 @@ namespace _2dxAutoClip
                     _writer.Write(args.Buffer, 0, args.BytesRecorded);
                 };
                 // The writer must be disposed when capture stops so the WAV header is finished;
-                // the capture object is disposed here as well.
+                // the capture object is disposed here as well, and StopAudioRecording waits for it.
                 _waveSource.RecordingStopped += (sender, args) =>
                 {
                     _writer.Dispose();
                     _waveSource.Dispose();
+                    _audioStopped.Set();
                 };
+                _audioStopped.Reset();
                 _waveSource.StartRecording();
                 Console.WriteLine("WASAPI Audio recording started.");
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error starting audio recording: " + ex.Message);
+                _audioStopped.Set();
             }
         }
 
@@ -334,7 +338,9 @@ namespace _2dxAutoClip
 
         private static void StopAudioRecording()
         {
+            // StopRecording returns before the capture thread has raised RecordingStopped.
             _waveSource?.StopRecording();
+            _audioStopped.Wait();
             Console.WriteLine("WASAPI Audio recording stopped.");
         }
 

@@ -25,15 +25,10 @@ namespace NAudio.CoreAudioApi
             _thread.Start();
         }
 
-        // Ends the capture thread, then raises RecordingStopped before returning.
+        // Returns at once, as NAudio's does: the capture thread ends and then raises RecordingStopped.
         public void StopRecording()
         {
             _stop = true;
-            if (_thread != null)
-            {
-                _thread.Join();
-            }
-            RecordingStopped?.Invoke(this, new StoppedEventArgs());
         }
 
         // Called from the RecordingStopped handler, so it must not wait on the capture thread.
@@ -64,6 +59,7 @@ namespace NAudio.CoreAudioApi
                 framesDone += frames;
                 DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, buffer.Length));
             }
+            RecordingStopped?.Invoke(this, new StoppedEventArgs());
         }
     }
 
