@@ -354,6 +354,7 @@ namespace _2dxAutoClip
                 // the combine step opens it.
                 _ffmpegProcess.Kill();
                 _ffmpegProcess.WaitForExit();
+                _ffmpegProcess.Dispose();
                 _ffmpegProcess = null;
                 Console.WriteLine("FFmpeg recording stopped.");
             }
