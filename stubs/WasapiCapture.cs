@@ -10,7 +10,6 @@ namespace NAudio.CoreAudioApi
 {
     public class WasapiCapture : IDisposable
     {
-        private Thread _thread;
         private volatile bool _stop;
 
         public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
@@ -21,8 +20,7 @@ namespace NAudio.CoreAudioApi
         public void StartRecording()
         {
             _stop = false;
-            _thread = new Thread(CaptureLoop) { IsBackground = true };
-            _thread.Start();
+            new Thread(CaptureLoop) { IsBackground = true }.Start();
         }
 
         // Returns at once, as NAudio's does: the capture thread ends and then raises RecordingStopped.
