@@ -118,8 +118,7 @@ namespace _2dxAutoClip
             var username = Environment.UserName;
             // Built from the user name under C:\Users, not from the shell's known Videos folder,
             // so a moved Videos folder is not followed.
-            var videosFolderPath = Path.Combine($"C:\\Users\\{username}", "Videos");
-            return videosFolderPath;
+            return Path.Combine($"C:\\Users\\{username}", "Videos");
         }
 
         private static async Task TryConnectWebSocket()
@@ -130,7 +129,7 @@ namespace _2dxAutoClip
             // giving up.
             while (attempt < 5)
             {
-                Console.WriteLine($"Attempt {attempt + 1} of {5} to connect...");
+                Console.WriteLine($"Attempt {attempt + 1} of 5 to connect...");
                 if (await ConnectWebSocket())
                 {
                     break;
