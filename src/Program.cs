@@ -16,7 +16,7 @@ namespace _2dxAutoClip
         private static readonly string WebsocketAddress = "localhost";
         private static readonly int WebsocketPort = 10573;
 
-        private static string _ffmpegFolderPath = GetDefaultVideosFolderPath();
+        private static string _recordingFolderPath = GetDefaultVideosFolderPath();
         private static WaveFileWriter _writer = null;
         private static Process _ffmpegProcess;
         private static WasapiCapture _waveSource;
@@ -64,12 +64,12 @@ namespace _2dxAutoClip
                         // instead of being created.
                         if (Directory.Exists(folderPath))
                         {
-                            _ffmpegFolderPath = folderPath;
+                            _recordingFolderPath = folderPath;
                         }
                         else
                         {
                             Console.WriteLine("The path specified in prop.txt does not exist. Using default recording path.");
-                            _ffmpegFolderPath = GetDefaultVideosFolderPath();
+                            _recordingFolderPath = GetDefaultVideosFolderPath();
                         }
                     }
 
@@ -109,7 +109,7 @@ namespace _2dxAutoClip
             else
             {
                 Console.WriteLine("The file prop.txt does not exist. Using default values.");
-                _ffmpegFolderPath = GetDefaultVideosFolderPath();
+                _recordingFolderPath = GetDefaultVideosFolderPath();
             }
         }
 
@@ -270,7 +270,7 @@ namespace _2dxAutoClip
                 // Audio and video take their timestamps separately, so the .wav and .mkv names may
                 // differ by a second.
                 var dateTimeString = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                _audioFilePath = Path.Combine(_ffmpegFolderPath, $"{songName}_{dateTimeString}.wav");
+                _audioFilePath = Path.Combine(_recordingFolderPath, $"{songName}_{dateTimeString}.wav");
                 Directory.CreateDirectory(Path.GetDirectoryName(_audioFilePath));
                 _waveSource = new WasapiLoopbackCapture();
                 _writer = new WaveFileWriter(_audioFilePath, _waveSource.WaveFormat);
@@ -300,7 +300,7 @@ namespace _2dxAutoClip
         private static void StartFfmpegRecording(string songName)
         {
             var dateTimeString = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-            _videoFilePath = Path.Combine(_ffmpegFolderPath, $"{songName}_{dateTimeString}.mkv");
+            _videoFilePath = Path.Combine(_recordingFolderPath, $"{songName}_{dateTimeString}.mkv");
             // ddagrab captures the desktop on the GPU; hwdownload and format=bgra bring frames to
             // system memory so libx264 can encode them.
             string ffmpegArgs = $"-framerate {_framerate} " +
@@ -362,7 +362,7 @@ namespace _2dxAutoClip
         private static void CombineAudioAndVideo(string videoFilePath, string audioFilePath, string songName)
         {
             // Define the output file path
-            var outputVideoPath = Path.Combine(_ffmpegFolderPath, $"{songName}_combined_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.mp4");
+            var outputVideoPath = Path.Combine(_recordingFolderPath, $"{songName}_combined_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.mp4");
 
             // FFmpeg command to combine audio and video without re-encoding the video
             string arguments = $"-y -i \"{videoFilePath}\" -i \"{audioFilePath}\" -c:v copy -c:a aac -strict experimental \"{outputVideoPath}\"";
